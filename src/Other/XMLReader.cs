@@ -1,0 +1,99 @@
+using System;
+using System.Linq;
+using System.Xml;
+using NAudio.Wave;
+using Rage;
+using Seatbelt.Essential;
+
+namespace Seatbelt.Other
+{
+    using Rage;
+
+    /// <summary>
+    /// Loads vehicles.xml once. Chime links are kept as nodes and searched again every time a chime
+    /// starts.
+    /// </summary>
+    internal class XMLReader
+    {
+        private static XmlElement root;
+
+        private static XmlDocument xmlDoc;
+
+        private static XmlNodeList vehicleNodes;
+
+        internal static void Initialize()
+        {
+            try
+            {
+                xmlDoc = new XmlDocument();
+                xmlDoc.Load("plugins/Seatbelt Media/vehicles.xml");
+
+                root = xmlDoc.DocumentElement;
+
+                // Selects the children of ChimeLink that have Vehicle children. The element name
+                // is used as the chime file name.
+                vehicleNodes = xmlDoc.SelectNodes("//ChimeLink/*[Vehicle]");
+                Game.LogTrivial("===================== LINKED CHIMES =====================");
+                foreach (XmlNode chimeNode in vehicleNodes)
+                {
+                    string chime = chimeNode.Name;
+
+                    XmlNodeList vehicleNodes1 = chimeNode.SelectNodes("Vehicle");
+                    foreach (XmlNode vehicleNode in vehicleNodes1)
+                    {
+                        string vehicle = vehicleNode.InnerText.Trim();
+                        if (!string.IsNullOrEmpty(vehicle))
+                        {
+                            Game.LogTrivial($"{chime}: {vehicle}");
+                        }
+                    }
+                }
+                Game.LogTrivial("=========================================================");
+
+                // Each child's text is added as is, with no trim. Calling this twice would add
+                // every entry again.
+                foreach (XmlNode item in root.SelectNodes("//BlacklistedVehicles/*"))
+                {
+                    Helper.blacklistedVehicles.Add(item.InnerText);
+                }
+
+                Game.LogTrivial("Blacklisted vehicles: " + string.Join(", ", Helper.blacklistedVehicles));
+            }
+            catch (Exception e)
+            {
+                Helper.LogException(e, "XMLReader.Initialize()");
+            }
+        }
+
+        /// <summary>
+        /// Matches by model name against Vehicle text. If several entries match, the last one wins,
+        /// and each earlier match opens a new reader.
+        /// </summary>
+        internal static void GetLinkedChime()
+        {
+            foreach (XmlNode chimeNode in vehicleNodes)
+            {
+                string chime = chimeNode.Name;
+
+                foreach (XmlNode vehicleNode in chimeNode.SelectNodes("Vehicle"))
+                {
+                    string vehicle = vehicleNode.InnerText.Trim();
+                    if (!string.IsNullOrEmpty(vehicle))
+                    {
+                        // This logs every link every time a chime starts, not only the match.
+                        Game.LogTrivial($"{chime}: {vehicle}");
+                        if (Helper.MainPlayer.IsInAnyVehicle(false))
+                        {
+                            Model currentModel = Helper.MainPlayer.CurrentVehicle.Model;
+                            if (currentModel.Name == vehicle)
+                            {
+                                Helper.audioFileReader = new AudioFileReader(@"plugins\Seatbelt Media\Chimes\" + chime + ".wav");
+                                Helper.audioFileReader.Volume = Settings._volume;
+                            }
+                        }
+                    }
+                }
+            }
+        }
+    }
+}

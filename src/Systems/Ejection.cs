@@ -1,0 +1,71 @@
+using System;
+using System.Threading;
+using Rage;
+using Rage.Native;
+using Seatbelt.Essential;
+
+namespace Seatbelt.Systems
+{
+    using Rage;
+    using Seatbelt;
+
+    /// <summary>
+    /// Throws an unbelted player out of a non-blacklisted vehicle when its health drops sharply at
+    /// speed.
+    /// </summary>
+    internal static class Ejection
+    {
+        internal static void Initialize()
+        {
+            // This starts at 0, so the first frame in a vehicle cannot trigger because health
+            // cannot be below -30. It is only refreshed while unbelted in a non-blacklisted
+            // vehicle, so after a belted stretch a stale value can be compared.
+            float lastHealth = 0f;
+            
+            GameFiber.StartNew(delegate ()
+            {
+                try
+                {
+                    while (true)
+                    {
+                        GameFiber.Yield();
+                        if (Helper.MainPlayer.IsInAnyVehicle(false))
+                        {
+                            if (!Helper.isSeatbeltFastened)
+                            {
+                                if (!Helper.isBlacklistedVehicle)
+                                {
+                                    // A drop of more than 30 health in one frame while at 10 or
+                                    // more counts as a crash. For example, 1000 to 960 at speed 12
+                                    // ejects the player.
+                                    if (Helper.MainPlayer.CurrentVehicle.Health < lastHealth - 30f && Helper.MainPlayer.CurrentVehicle.Speed >= 10f)
+                                    {
+                                        lastHealth = Helper.MainPlayer.CurrentVehicle.Health;
+                                        // Moving the player 3 units ahead takes them out of the
+                                        // seat before the 4000 ms ragdoll.
+                                        Helper.MainPlayer.Position = Helper.GetFrontOffset(Helper.MainPlayer, 3f);
+                                        NativeFunction.Natives.SetPedToRagdoll(Helper.MainPlayer, 4000, 4000, 0, false, false, false);
+                                        Helper.isSeatbeltFastened = false;
+                                        Game.LogTrivial("Player has been ejected");
+                                    }
+                                    // The player may no longer be in a vehicle after the ejection,
+                                    // so this is checked again before reading CurrentVehicle.
+                                    if (Helper.MainPlayer.IsInAnyVehicle(false))
+                                        lastHealth = Helper.MainPlayer.CurrentVehicle.Health;
+                                }
+                            }
+                        }
+                    }
+                }
+                catch (ThreadAbortException)
+                {
+                    // Do nothing
+                }
+                catch (Exception e)
+                {
+                    Helper.LogException(e, "Ejection.Initialize() GF1");
+                }
+            }, "Ejection.Initialize() GF1");
+        }
+    }
+}
