@@ -5,9 +5,9 @@ using System.Windows.Forms;
 using System.Drawing;
 using Rage;
 using Rage.Attributes;
+using Rage.Native;
 using RAGENativeUI;
 using RAGENativeUI.Elements;
-using NAudio.WinMM;
 
 namespace Seatbelt
 {

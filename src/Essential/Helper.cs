@@ -2,8 +2,6 @@ using NAudio.Wave;
 using Rage;
 using Rage.Native;
 using RAGENativeUI.Elements;
-using RAGENativeUI.PauseMenu;
-using RAGENativeUI.Tabs;
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
