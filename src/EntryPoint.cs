@@ -29,6 +29,7 @@ namespace Seatbelt
                 Toggling.Initialize();
                 Chiming.Initialize();
                 Symbol.Initialize();
+                Ejection.Initialize();
                 // Runs last, after every part has initialized.
                 Helper.progressBarPool.Add(Helper.progressBar);
             }

@@ -440,7 +440,7 @@ namespace Seatbelt
 
                             ini.Write("Notifications", "FailedExitNotification", " " + FailedExitNotification.Checked.ToString().ToLower());
                             ini.Write("Notifications", "TooFastNotification", " " + TooFastNotification.Checked.ToString().ToLower());
-                            ini.Write("Notifications", "SeatbeltInteractionNotification ", " " + SeatbeltInteractionNotification.Checked.ToString().ToLower());
+                            ini.Write("Notifications", "SeatbeltInteractionNotification", " " + SeatbeltInteractionNotification.Checked.ToString().ToLower());
 
                             // Settings are reloaded from the file just written. This must run
                             // before the audio reader is rebuilt, so that ChimeSound and _volume

@@ -48,8 +48,9 @@ namespace Seatbelt.Systems
                             // Starting needs at least 11.363636 and stopping needs at most
                             // 2.2727273, so speeds in between never toggle the chime. With speed
                             // in m/s scaled by 2.2, that is 25 and 5. The isChiming check stops a
-                            // second Init while one loop is already playing.
-                            if (Helper.MainPlayer.CurrentVehicle.Speed >= 11.363636f && !Helper.isChiming && !Helper.isSeatbeltFastened)
+                            // second Init while one loop is already playing. A disabled chime never
+                            // starts.
+                            if (Helper.MainPlayer.CurrentVehicle.Speed >= 11.363636f && !Helper.isChiming && !Helper.isSeatbeltFastened && !Settings.DisableChime)
                             {
                                 // This can replace the reader with a per-vehicle chime before it
                                 // is wrapped. Without a match, the reader from Initialize or from

@@ -33,7 +33,8 @@ namespace Seatbelt.Systems
                             && Helper.MainPlayer.CurrentVehicle.IsCar
                             && Helper.MainPlayer.CurrentVehicle.IsEngineOn
                             && !Helper.isSeatbeltFastened
-                            && !Helper.isBlacklistedVehicle)
+                            && !Helper.isBlacklistedVehicle
+                            && Settings.SeatbeltIndicator)
                         {
                             // At a near stop (at most 2.2727273, the chime's stop threshold) the
                             // symbol stays lit. Above that it only blinks while the chime plays.

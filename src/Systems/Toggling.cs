@@ -191,6 +191,13 @@ namespace Seatbelt.Systems
                                             allowNotification = true;
                                         }
                                     }
+                                    // Above that speed the exit is refused, and the player is told
+                                    // why when the setting is on.
+                                    else if (Settings.TooFastNotification && Helper.exitKeyDown)
+                                    {
+                                        Game.DisplayHelp("~BLIP_INFO_ICON~  You are going ~y~too fast~s~ to exit", 5000);
+                                        Game.LogTrivial("Displayed too fast notification");
+                                    }
 
                                     if (Settings.FailedExitNotification)
                                     {
