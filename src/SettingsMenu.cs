@@ -84,7 +84,7 @@ namespace Seatbelt
                 var PressToFasten = new UIMenuCheckboxItem("Press To Fasten", Essential.Settings.PressToFasten, "Press to fasten your seatbelt instead of holding it.");
 
                 var SeatbeltInteractionAnimation = new UIMenuCheckboxItem("Seatbelt Interaction Animation", Essential.Settings.SeatbeltInteractionAnimation, "Show fasten/unfasten animations.");
-                var LeaveDoorOpenOnQuickExit = new UIMenuCheckboxItem("Leave Door Open On Quick Exit", Essential.Settings.LeaveDoorOpenOnQuickExit, "Plays a single chime to remind you to buckle up.");
+                var LeaveDoorOpenOnQuickExit = new UIMenuCheckboxItem("Leave Door Open On Quick Exit", Essential.Settings.LeaveDoorOpenOnQuickExit, "Leaves the door open when you exit quickly.");
                 var ControllerVibration = new UIMenuCheckboxItem("Controller Vibration", Essential.Settings.ControllerVibration, "Vibrates the controller when interacting.");
 
                 // The range is 0 to 100 in steps of 5, which gives 21 positions. The saved
@@ -465,6 +465,10 @@ namespace Seatbelt
                             // locals, because the indicator values are written into Settings live.
                             SeatbeltKey.RightLabel = Essential.Settings.SeatbeltKey.ToString();
                             SeatbeltControllerKey.RightLabel = Essential.Settings.SeatbeltControllerKey.ToString();
+                            // A key staged by capture or by Reset is dropped, so Save keeps the
+                            // saved keys.
+                            newKeybindAssigned = false;
+                            newControllerKeybindAssigned = false;
                             AllowController.Checked = Essential.Settings.AllowController;
                             PressToFasten.Checked = Essential.Settings.PressToFasten;
                             SeatbeltInteractionAnimation.Checked = Essential.Settings.SeatbeltInteractionAnimation;

@@ -144,15 +144,15 @@ namespace Seatbelt.Essential
         public static int VolumePercentage
         {
             // Dividing by 100f keeps the fraction, so 75 becomes 0.75f. Integer division would
-            // give 0. The getter multiplies back and truncates to int.
-            get => (int)(_volume * 100);
+            // give 0. The getter multiplies back and rounds to the nearest int.
+            get => (int)System.Math.Round(_volume * 100);
             set => _volume = value / 100f;
         }
         /// <summary>
         /// Holds the volume as a fraction, where 100 percent is 1.0f. Values outside 0 to 100 are
-        /// not clamped, so 150 becomes 1.5f.
+        /// not clamped, so 150 becomes 1.5f. It starts at the default Volume.
         /// </summary>
-        public static float _volume;
+        public static float _volume = Volume / 100f;
 
         public static void SetVolume(int percentage)
         {

@@ -66,11 +66,12 @@ namespace Seatbelt.Other
         }
 
         /// <summary>
-        /// Matches by model name against Vehicle text. If several entries match, the last one wins,
-        /// and each earlier match opens a new reader.
+        /// Matches by model name against Vehicle text. If several entries match, the last one wins.
+        /// A vehicle without a link gets the chime from the settings.
         /// </summary>
         internal static void GetLinkedChime()
         {
+            string linkedChime = Settings.ChimeSound;
             foreach (XmlNode chimeNode in vehicleNodes)
             {
                 string chime = chimeNode.Name;
@@ -87,13 +88,15 @@ namespace Seatbelt.Other
                             Model currentModel = Helper.MainPlayer.CurrentVehicle.Model;
                             if (currentModel.Name == vehicle)
                             {
-                                Helper.audioFileReader = new AudioFileReader(@"plugins\Seatbelt Media\Chimes\" + chime + ".wav");
-                                Helper.audioFileReader.Volume = Settings._volume;
+                                linkedChime = chime;
                             }
                         }
                     }
                 }
             }
+            Helper.audioFileReader = new AudioFileReader(@"plugins\Seatbelt Media\Chimes\" + linkedChime + ".wav");
+            Helper.audioFileReader.Volume = Settings._volume;
+            Game.LogTrivial($"Chime file: {linkedChime}.wav");
         }
     }
 }

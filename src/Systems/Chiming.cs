@@ -26,8 +26,8 @@ namespace Seatbelt.Systems
             {
                 Helper.audioFileReader = new AudioFileReader(@"plugins\Seatbelt Media\Chimes\" + Settings.ChimeSound + ".wav");
                 Helper.outputDevice = new WaveOutEvent();
-                // Starts at -1. If a later MmException is caught, it becomes 0, but only when this
-                // method runs again.
+                // Starts at -1. If a later MmException is caught, it becomes 0 and this method
+                // runs again on that device.
                 Helper.outputDevice.DeviceNumber = deviceNumber;
                 Helper.audioFileReader.Volume = Settings._volume;
             }
@@ -52,9 +52,8 @@ namespace Seatbelt.Systems
                             // starts.
                             if (Helper.MainPlayer.CurrentVehicle.Speed >= 11.363636f && !Helper.isChiming && !Helper.isSeatbeltFastened && !Settings.DisableChime)
                             {
-                                // This can replace the reader with a per-vehicle chime before it
-                                // is wrapped. Without a match, the reader from Initialize or from
-                                // an earlier match stays in use.
+                                // This sets the reader to the vehicle's linked chime before it is
+                                // wrapped, or to the chime from the settings without a link.
                                 XMLReader.GetLinkedChime();
 
                                 // Set the stream as looped
@@ -95,14 +94,15 @@ namespace Seatbelt.Systems
                 }
                 catch (NAudio.MmException ex)
                 {
-                    // Any MmException ends the loop. This catch only records the device to use,
-                    // and the fiber is not restarted here.
+                    // Any MmException ends the loop. When the default device failed, the chime
+                    // starts again on the alternative device.
                     if (deviceNumber == -1) // Default device (-1) failed
                     {
                         Game.LogTrivial(ex.ToString());
                         Game.LogTrivial("Error occurred with default device ID (-1). Trying alternative device.");
                         deviceNumber = 0; // Alternative device
                         Game.LogTrivial("Utilizing secondary device ID 0");
+                        Initialize();
                     }
                     else // Both device IDs failed
                     {

@@ -18,8 +18,8 @@ namespace Seatbelt.Systems
         internal static void Initialize()
         {
             // This starts at 0, so the first frame in a vehicle cannot trigger because health
-            // cannot be below -30. It is only refreshed while unbelted in a non-blacklisted
-            // vehicle, so after a belted stretch a stale value can be compared.
+            // cannot be below -30. It is refreshed on every frame in a vehicle and set back to 0
+            // on foot, so only a drop within one frame in the same vehicle counts.
             float lastHealth = 0f;
             
             GameFiber.StartNew(delegate ()
@@ -48,13 +48,15 @@ namespace Seatbelt.Systems
                                         Helper.isSeatbeltFastened = false;
                                         Game.LogTrivial("Player has been ejected");
                                     }
-                                    // The player may no longer be in a vehicle after the ejection,
-                                    // so this is checked again before reading CurrentVehicle.
-                                    if (Helper.MainPlayer.IsInAnyVehicle(false))
-                                        lastHealth = Helper.MainPlayer.CurrentVehicle.Health;
                                 }
                             }
+                            // The player may no longer be in a vehicle after the ejection,
+                            // so this is checked again before reading CurrentVehicle.
+                            if (Helper.MainPlayer.IsInAnyVehicle(false))
+                                lastHealth = Helper.MainPlayer.CurrentVehicle.Health;
                         }
+                        else
+                            lastHealth = 0f;
                     }
                 }
                 catch (ThreadAbortException)

@@ -126,7 +126,18 @@ namespace Seatbelt.Systems
                                 // gives 0.5. GameTime is uint, so the subtraction stays valid
                                 // across wraparound.
                                 Helper.progressBar.Percentage = (float)(time - Helper.startedApplyingTime) / duration;
-                                if (Helper.progressBar.Percentage >= 1f)
+                                // Releasing the key, or the controller button when it is allowed,
+                                // before the bar fills cancels the fastening. This is checked
+                                // first, so a fastening once done stays done.
+                                if (!Game.IsKeyDownRightNow(Settings.SeatbeltKey) && !(Settings.AllowController && Game.IsControllerButtonDownRightNow(Settings.SeatbeltControllerKey)))
+                                {
+                                    Helper.Fasten.Stop();
+                                    Helper.allowFastening = false;
+                                    Helper.isSeatbeltFastened = false;
+                                    Helper.progressBar.Percentage = 0f;
+                                    Game.LogTrivial("Fastening cancelled");
+                                }
+                                else if (Helper.progressBar.Percentage >= 1f)
                                 {
                                     Helper.progressBar.Percentage = 0f;
                                     Helper.allowFastening = false;
@@ -147,17 +158,6 @@ namespace Seatbelt.Systems
                                     if (Helper.isChiming)
                                         Helper.requestedStop = true;
                                 }
-                                // This runs after the completion check in the same frame, so
-                                // releasing the key on the finishing frame undoes the fastening
-                                // just applied. Only the keyboard key is checked here.
-                                if (!Game.IsKeyDownRightNow(Settings.SeatbeltKey))
-                                {
-                                    Helper.Fasten.Stop();
-                                    Helper.allowFastening = false;
-                                    Helper.isSeatbeltFastened = false;
-                                    Helper.progressBar.Percentage = 0f;
-                                    Game.LogTrivial("Fastening cancelled");
-                                }
                             }
                             if (Helper.MainPlayer.IsInAnyVehicle(false))
                             {
@@ -174,6 +174,7 @@ namespace Seatbelt.Systems
                                         // a quick exit while still belted.
                                         if (pressCount == 2 && timerCount <= 30)
                                         {
+                                            Game.LogTrivial("Player exiting through quick exit method");
                                             Helper.MainPlayer.Tasks.LeaveVehicle(Settings.LeaveDoorOpenOnQuickExit ? LeaveVehicleFlags.LeaveDoorOpen : LeaveVehicleFlags.None);
                                             timerCount = 0;
                                         }
@@ -185,7 +186,6 @@ namespace Seatbelt.Systems
                                         // allowed.
                                         if (timerCount > 30)
                                         {
-                                            Game.LogTrivial("Player exiting through quick exit method");
                                             pressCount = 0;
                                             timerCount = 0;
                                             allowNotification = true;
