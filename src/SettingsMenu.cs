@@ -449,7 +449,10 @@ namespace Seatbelt
 
                             Essential.Helper.VerifyDependencies();
                             // A new reader is built so the chosen chime and volume apply
-                            // immediately, without reloading the plugin.
+                            // immediately, without reloading the plugin. The old reader is
+                            // released first unless the chime is playing it.
+                            if (!Essential.Helper.isChiming)
+                                Essential.Helper.audioFileReader?.Dispose();
                             Essential.Helper.audioFileReader = new NAudio.Wave.AudioFileReader("plugins\\Seatbelt Media\\Chimes\\" + Essential.Settings.ChimeSound + ".wav");
                             Essential.Helper.audioFileReader.Volume = Essential.Settings._volume;
                             Game.LogTrivial("Saved succesfully!");

@@ -345,7 +345,7 @@ namespace Seatbelt.Essential
                     else if (mapping.TryGetValue(Settings.UnfastenSound, out value) && soundType == SoundType.Unfasten)
                         return value;
                     // When no setting matches the mapping, for example an ini value not in the
-                    // table, the method falls through to the fixed name after the switch.
+                    // table, the method falls through to the first name after the switch.
                     break;
 
                 case RetrieveType.Technical:
@@ -379,9 +379,9 @@ namespace Seatbelt.Essential
                     return "None";
             }
 
-            // Reached only when Friendly finds no match. It returns a technical chime name,
-            // whatever the sound type.
-            return "CHIME_AUDI";
+            // Reached only when Friendly finds no match. It returns the friendly name of the first
+            // sound of the requested type.
+            return mapping.Values.FirstOrDefault();
         }
 
         /// <summary>

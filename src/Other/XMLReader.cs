@@ -19,7 +19,8 @@ namespace Seatbelt.Other
 
         private static XmlDocument xmlDoc;
 
-        private static XmlNodeList vehicleNodes;
+        // This starts empty, so when vehicles.xml does not load no chime is linked.
+        private static XmlNodeList vehicleNodes = new XmlDocument().ChildNodes;
 
         internal static void Initialize()
         {
