@@ -79,6 +79,8 @@ namespace Seatbelt.Tests
     /// <summary>Creates the runs of a test and deletes their folders after it.</summary>
     public abstract class GameTests : IDisposable
     {
+        /// <summary>A vehicles.xml that links the SPORT model to the Audi chime and blacklists BUS.</summary>
+        protected const string LinkedVehicles = "<Vehicles><ChimeLink><CHIME_AUDI><Vehicle>SPORT</Vehicle></CHIME_AUDI></ChimeLink><BlacklistedVehicles><Vehicle>BUS</Vehicle></BlacklistedVehicles></Vehicles>";
         private readonly List<GameRun> runs = new List<GameRun>();
 
         internal GameRun Game(string ini = null, string vehicles = null)

@@ -6,8 +6,6 @@ namespace Seatbelt.Tests
 {
     public class StartTests : GameTests
     {
-        private const string LinkedVehicles = "<Vehicles><ChimeLink><CHIME_AUDI><Vehicle>SPORT</Vehicle></CHIME_AUDI></ChimeLink><BlacklistedVehicles><Vehicle>BUS</Vehicle></BlacklistedVehicles></Vehicles>";
-
         [Fact]
         public void LoadingLogsTheSettingsAndVehiclesAndStartsTheSystems()
         {
@@ -161,7 +159,7 @@ namespace Seatbelt.Tests
         public void NoChimeWhenDisabledOrBlacklistedAndALinkedVehicleUsesItsOwn()
         {
             Assert.False(Game("[Audio]\nDisableChime=true\n").Play("EnterVehicle SEDAN", "Speed 15", "Wait 500").Has("Starting chime"));
-            GameRun game = Game(vehicles: "<Vehicles><ChimeLink><CHIME_AUDI><Vehicle>SPORT</Vehicle></CHIME_AUDI></ChimeLink><BlacklistedVehicles><Vehicle>BUS</Vehicle></BlacklistedVehicles></Vehicles>")
+            GameRun game = Game(vehicles: LinkedVehicles)
                 .Play("EnterVehicle BUS", "Speed 15", "Wait 500", "EnterVehicle SPORT", "Speed 15", "Wait 300", "Speed 0", "Wait 1500", "EnterVehicle SEDAN", "Speed 15", "Wait 300");
             Assert.Equal(new[] { "Chime file: CHIME_AUDI.wav", "Starting chime", "Chime file: CHIME_FORD.wav", "Starting chime" },
                 game.Sequence("Chime file: CHIME_AUDI.wav", "Chime file: CHIME_FORD.wav", "Starting chime"));
