@@ -95,6 +95,8 @@ namespace Seatbelt.Other
                     }
                 }
             }
+            // The caller starts a chime only when none is playing, so the old reader is released.
+            Helper.audioFileReader?.Dispose();
             Helper.audioFileReader = new AudioFileReader(@"plugins\Seatbelt Media\Chimes\" + linkedChime + ".wav");
             Helper.audioFileReader.Volume = Settings._volume;
             Game.LogTrivial($"Chime file: {linkedChime}.wav");
