@@ -3,7 +3,6 @@ using System;
 using System.Net;
 using System.Reflection;
 using static Seatbelt.Essential.Helper;
-using static Seatbelt.Essential.UpdateChecker;
 
 namespace Seatbelt.Essential
 {

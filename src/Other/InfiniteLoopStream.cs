@@ -1,13 +1,10 @@
 using NAudio.Wave;
+using Rage;
 using Seatbelt.Essential;
 
 
 namespace Seatbelt.Other
 {
-    using NAudio.Wave;
-    using Rage;
-    using Seatbelt;
-
     /// <summary>
     /// This wraps a clip so it never ends. Stopping is handled here, at the end of the clip, when
     /// requestedStop is set.

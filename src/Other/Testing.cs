@@ -6,9 +6,6 @@ using Seatbelt.Essential;
 
 namespace Seatbelt.Other
 {
-    using Rage;
-    using Seatbelt;
-
     /// <summary>
     /// Debug tools, only active when EarlyAccess is set.
     /// </summary>

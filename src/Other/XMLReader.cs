@@ -7,8 +7,6 @@ using Seatbelt.Essential;
 
 namespace Seatbelt.Other
 {
-    using Rage;
-
     /// <summary>
     /// Loads vehicles.xml once. Chime links are kept as nodes and searched again every time a chime
     /// starts.

@@ -9,9 +9,6 @@ using Seatbelt.Other;
 
 namespace Seatbelt.Systems
 {
-    using Rage;
-    using Seatbelt;
-
     /// <summary>
     /// Starts the chime fiber; the engine, speed and fastened checks it makes are listed on the
     /// lines below.

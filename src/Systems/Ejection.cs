@@ -6,9 +6,6 @@ using Seatbelt.Essential;
 
 namespace Seatbelt.Systems
 {
-    using Rage;
-    using Seatbelt;
-
     /// <summary>
     /// Throws an unbelted player out of a non-blacklisted vehicle when its health drops sharply at
     /// speed.

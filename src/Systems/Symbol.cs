@@ -6,9 +6,6 @@ using Seatbelt.Essential;
 
 namespace Seatbelt.Systems
 {
-    using Rage;
-    using Seatbelt;
-
     internal static class Symbol
     {
         /// <summary>

@@ -8,10 +8,6 @@ using Seatbelt.Essential;
 
 namespace Seatbelt.Systems
 {
-    using Rage;
-    using RAGENativeUI;
-    using Seatbelt;
-
     internal static class Toggling
     {
         internal static void Initialize()
