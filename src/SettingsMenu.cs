@@ -118,25 +118,25 @@ namespace Seatbelt
                 var SeatbeltInteractionNotification = new UIMenuCheckboxItem("Seatbelt Interaction Notification", Essential.Settings.SeatbeltInteractionNotification, "Shows a notification when you fasten or unfasten your seatbelt.");
 
                 // Sound
-                ChimeSound.IndexChanged += (UIMenuScrollerItem menu, int item, int sender) =>
+                ChimeSound.IndexChanged += (UIMenuScrollerItem sender, int oldIndex, int newIndex) =>
                 {
                     // The flag tells Save to write ChimeSound. While it is false, the stored chime
                     // entry is left untouched.
                     newChimeSoundAssigned = true;
                 };
-                FastenSound.IndexChanged += (UIMenuScrollerItem menu, int item, int sender) =>
+                FastenSound.IndexChanged += (UIMenuScrollerItem sender, int oldIndex, int newIndex) =>
                 {
                     newFastenSoundAssigned = true;
                 };
-                UnfastenSound.IndexChanged += (UIMenuScrollerItem menu, int item, int sender) =>
+                UnfastenSound.IndexChanged += (UIMenuScrollerItem sender, int oldIndex, int newIndex) =>
                 {
                     newUnfastenSoundAssigned = true;
                 };
 
                 // Indicator
-                IndicatorScale.IndexChanged += (UIMenuScrollerItem sender, int menu, int item) => { Essential.Settings.IndicatorScale = (decimal)IndicatorScale.Value; };
-                IndicatorXOffset.IndexChanged += (UIMenuScrollerItem sender, int menu, int item) => { Essential.Settings.IndicatorXOffset = IndicatorXOffset.Value; };
-                IndicatorYOffset.IndexChanged += (UIMenuScrollerItem sender, int menu, int item) => { Essential.Settings.IndicatorYOffset = IndicatorYOffset.Value; };
+                IndicatorScale.IndexChanged += (UIMenuScrollerItem sender, int oldIndex, int newIndex) => { Essential.Settings.IndicatorScale = (decimal)IndicatorScale.Value; };
+                IndicatorXOffset.IndexChanged += (UIMenuScrollerItem sender, int oldIndex, int newIndex) => { Essential.Settings.IndicatorXOffset = IndicatorXOffset.Value; };
+                IndicatorYOffset.IndexChanged += (UIMenuScrollerItem sender, int oldIndex, int newIndex) => { Essential.Settings.IndicatorYOffset = IndicatorYOffset.Value; };
 
                 // The controls are seeded from the current Settings. Revert repeats the same
                 // assignments.

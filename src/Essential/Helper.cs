@@ -70,18 +70,18 @@ namespace Seatbelt.Essential
         /// </summary>
         internal static bool OutdatedAudioLibrary()
         {
-            string LocalVersion = FileVersionInfo.GetVersionInfo($"NAudio.dll").FileVersion;
-            LocalVersion = LocalVersion.Remove(LocalVersion.Length - 2, 2);
+            string audioLibraryVersion = FileVersionInfo.GetVersionInfo($"NAudio.dll").FileVersion;
+            audioLibraryVersion = audioLibraryVersion.Remove(audioLibraryVersion.Length - 2, 2);
             // On a mismatch the plugin unloads itself here, but the method still returns true so
             // the caller can stop its own startup.
-            if (LocalVersion != "2.2.1")
+            if (audioLibraryVersion != "2.2.1")
             {
                 Game.DisplayNotification("commonmenu", "mp_alerttriangle", assemblyName, "~r~Missing files!",
-                                    $"You are using NAudio ~r~v{LocalVersion}~s~! You need NAudio ~g~v2.2.1~s~ to use Seatbelt!");
-                Game.LogTrivial($"Player is using NAudio {LocalVersion} instead of required NAudio v2.2.1");
+                                    $"You are using NAudio ~r~v{audioLibraryVersion}~s~! You need NAudio ~g~v2.2.1~s~ to use Seatbelt!");
+                Game.LogTrivial($"Player is using NAudio {audioLibraryVersion} instead of required NAudio v2.2.1");
                 Game.UnloadActivePlugin();
             }
-            return LocalVersion != "2.2.1";
+            return audioLibraryVersion != "2.2.1";
         }
 
         /// <summary>
@@ -259,13 +259,13 @@ namespace Seatbelt.Essential
                     }
                 }
             }
-            catch (WebException ex1)
+            catch (WebException webException)
             {
-                Game.LogTrivial(ex1.Message);
+                Game.LogTrivial(webException.Message);
             }
-            catch (Exception ex2)
+            catch (Exception otherException)
             {
-                Game.LogTrivial(ex2.Message);
+                Game.LogTrivial(otherException.Message);
             }
         }
 

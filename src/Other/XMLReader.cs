@@ -37,8 +37,8 @@ namespace Seatbelt.Other
                 {
                     string chime = chimeNode.Name;
 
-                    XmlNodeList vehicleNodes1 = chimeNode.SelectNodes("Vehicle");
-                    foreach (XmlNode vehicleNode in vehicleNodes1)
+                    XmlNodeList chimeVehicleNodes = chimeNode.SelectNodes("Vehicle");
+                    foreach (XmlNode vehicleNode in chimeVehicleNodes)
                     {
                         string vehicle = vehicleNode.InnerText.Trim();
                         if (!string.IsNullOrEmpty(vehicle))
