@@ -14,7 +14,7 @@ namespace Seatbelt.Systems
         /// </summary>
         internal static void DrawIndicator(object sender, GraphicsEventArgs e)
         {
-            e.Graphics.DrawTexture(Helper.SymbolTexture, new RectangleF((float)Settings.IndicatorXOffset, (float)Settings.IndicatorYOffset, 97f * (float)Settings.IndicatorScale, 120f * (float)Settings.IndicatorScale));
+            e.Graphics.DrawTexture(Helper.SymbolTexture, new RectangleF(Settings.IndicatorXOffset, Settings.IndicatorYOffset, 97f * (float)Settings.IndicatorScale, 120f * (float)Settings.IndicatorScale));
         }
 
         internal static void Initialize()
